@@ -1,0 +1,5 @@
+using System.Text.Json;
+
+namespace PdfSignerApp;
+
+public enum ImageLayout { Vlevo, Vpravo, Nahore, Dole, JenObrazek, JenText }

@@ -1,0 +1,8 @@
+namespace PdfSignerApp;
+
+public enum CertSource
+{
+    Pfx,
+    WindowsStore,
+    Pkcs11Token
+}

@@ -62,18 +62,18 @@ namespace PdfSignerApp
         /// <summary>Požadovaná velikost fontu v PDF bodech (pevná, bez ohledu na rozměr boxu).</summary>
         private const float TargetFontSizePt = 7.5f;
 
-        public SignaturePlacementForm(string pdfPath, int initialPage, float initX, float initY, float initWidth, float initHeight,
-            string previewImagePath = null, string previewText = "", ImageLayout previewLayout = ImageLayout.Vlevo)
+        public SignaturePlacementForm(string pdfPath, int pageNumber, float x, float y, float width, float height,
+            string imagePath = null, string previewText = "", ImageLayout layout = ImageLayout.Vlevo)
         {
             _pdfPath = pdfPath;
-            _currentPage = Math.Max(0, initialPage - 1);
-            _initX = initX;
-            _initY = initY;
-            _initWidth = initWidth;
-            _initHeight = initHeight;
-            _previewImagePath = previewImagePath;
+            _currentPage = Math.Max(0, pageNumber - 1);
+            _initX = x;
+            _initY = y;
+            _initWidth = width;
+            _initHeight = height;
+            _previewImagePath = imagePath;
             _previewText = previewText;
-            _previewLayout = previewLayout;
+            _previewLayout = layout;
 
             // Načtení obrázku pro náhled
             if (!string.IsNullOrEmpty(_previewImagePath) && File.Exists(_previewImagePath))
@@ -402,6 +402,9 @@ namespace PdfSignerApp
                             bounds.Width, (int)(bounds.Height * 0.6f));
                         imgBox = new Rectangle(bounds.X, textBox.Bottom,
                             bounds.Width, (int)(bounds.Height * 0.4f));
+                        break;
+                    case ImageLayout.JenObrazek:
+                        imgBox = bounds;
                         break;
                     default:
                         textBox = bounds;

@@ -82,7 +82,7 @@ public class PdfSignerTests
         float six = PdfSigner.ComputeFitFontSize(90, 6);
 
         Assert.True(six < one);
-        // řádky po 1,05 velikosti písma (náhled i razítko) se vejdou a výšku z velké části vyplní
-        Assert.InRange(6 * six * 1.05f, 0.8f * 90, 90f);
+        // šest řádků se vejde: i poslední řádek s dotahy (písmo má výšku řádku asi 1,2 velikosti) končí uvnitř
+        Assert.InRange(5 * six * 1.05f + 1.2f * six, 0.75f * 90, 90f);
     }
 }

@@ -26,7 +26,10 @@ namespace PdfSignerApp;
 /// </summary>
 public static class PdfSigner
 {
-    /// <summary>Výška řádku jako násobek velikosti písma (stejně jako náhled v SignaturePlacementForm).</summary>
+    /// <summary>Výška řádku jako násobek velikosti písma, se kterou počítá automatická velikost boxu (SignaturePlacementForm).</summary>
+    private const float LineHeight = 1.3f;
+
+    /// <summary>Posun mezi řádky při kreslení (stejně jako náhled v SignaturePlacementForm).</summary>
     private const float LineSpacing = 1.05f;
 
     static PdfSigner()
@@ -34,9 +37,9 @@ public static class PdfSigner
         GlobalFontSettings.FontResolver ??= new StampFontResolver();
     }
 
-    /// <summary>Velikost písma (pt), při které daný počet řádků vyplní výšku (i s dotahy posledního řádku).</summary>
+    /// <summary>Velikost písma (pt), při které daný počet řádků vyplní výšku.</summary>
     public static float ComputeFitFontSize(float heightPt, int lineCount) =>
-        heightPt / (lineCount * LineSpacing + 0.2f);
+        heightPt / (lineCount * LineHeight);
 
     public static void Sign(SignOptions opts)
     {

@@ -3,6 +3,9 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.X509;
 using PdfSharp.Pdf.IO;
 using Xunit;
 
@@ -50,6 +53,63 @@ public class PdfSignerTests
         Assert.Equal((100d, 200d, 320d, 290d), (rect.X1, rect.Y1, rect.X2, rect.Y2));
         Assert.Equal("Schválení", ((PdfSharp.Pdf.PdfDictionary)field.Elements.GetObject("/V")!).Elements.GetString("/Reason"));
         Assert.Same(doc.Pages[1].Reference, field.Elements.GetReference("/P"));
+    }
+
+    [Fact]
+    public void Sign_WithStoreCertificate_SignsWithThatCertificate()
+    {
+        TestSupport.IsolateSettings(); // úložiště certifikátů Mono leží v aplikačních datech
+        var opts = PfxOptions(visible: true);
+        TestSupport.Run("certmgr", $"-add -c My {_dir}/cert.cer");
+        TestSupport.Run("certmgr", $"-importKey -c -p {TestSupport.Password} My {opts.PfxPath}");
+        opts.Source = CertSource.WindowsStore;
+        opts.StoreThumbprint = new X509Certificate2(opts.PfxPath, opts.PfxPassword).Thumbprint;
+
+        PdfSigner.Sign(opts);
+
+        Assert.Equal(TestCertificateSerial(), TestSupport.VerifySignature(opts.OutputPdf).SignerID.SerialNumber);
+        opts.StoreThumbprint = "0000000000000000000000000000000000000000";
+        Assert.ThrowsAny<Exception>(() => PdfSigner.Sign(opts));
+    }
+
+    [Fact]
+    public void Sign_WithSoftHsmToken_SignsWithTokenCertificate()
+    {
+        var opts = TokenOptions(pin: "1234");
+
+        PdfSigner.Sign(opts);
+
+        Assert.Equal(TestCertificateSerial(), TestSupport.VerifySignature(opts.OutputPdf).SignerID.SerialNumber);
+    }
+
+    [Fact]
+    public void Sign_WithWrongTokenPin_Throws()
+    {
+        var opts = TokenOptions(pin: "9999");
+
+        Assert.ThrowsAny<Exception>(() => PdfSigner.Sign(opts));
+        Assert.False(File.Exists(opts.OutputPdf));
+    }
+
+    private BigInteger TestCertificateSerial() =>
+        new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(_dir, "cert.cer"))).SerialNumber;
+
+    /// <summary>SoftHSM2 token "Test" s klíčem a certifikátem testu pod popiskem "Jan".</summary>
+    private SignOptions TokenOptions(string pin)
+    {
+        const string library = "/usr/lib/softhsm/libsofthsm2.so";
+        var opts = PfxOptions(visible: true);
+        Directory.CreateDirectory(Path.Combine(_dir, "tokens"));
+        File.WriteAllText(Path.Combine(_dir, "softhsm2.conf"), $"directories.tokendir = {_dir}/tokens\n");
+        Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(_dir, "softhsm2.conf"));
+        TestSupport.Run("softhsm2-util", "--init-token --free --label Test --pin 1234 --so-pin 5678");
+        TestSupport.Run("softhsm2-util", $"--import {_dir}/key-pkcs8.pem --token Test --label Jan --id 01 --pin 1234");
+        TestSupport.Run("pkcs11-tool", $"--module {library} --login --pin 1234 --write-object {_dir}/cert.cer --type cert --id 01 --label Jan");
+        opts.Source = CertSource.Pkcs11Token;
+        opts.Pkcs11LibraryPath = library;
+        opts.TokenPin = pin;
+        opts.TokenCertLabel = "Jan";
+        return opts;
     }
 
     [Fact]

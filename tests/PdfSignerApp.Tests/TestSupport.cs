@@ -44,12 +44,12 @@ internal static class TestSupport
         return path;
     }
 
-    /// <summary>Klíč a certifikát "Jan Novák / Škola Žďár": key.pem, key-pkcs8.pem, cert.pem, cert.der a 3DES cert.pfx (ten Mono načte).</summary>
+    /// <summary>Klíč a certifikát "Jan Novák / Škola Žďár": key.pem, key-pkcs8.pem, cert.pem, cert.cer a 3DES cert.pfx (ten Mono načte).</summary>
     public static string MakeCertificate(string dir)
     {
         Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -utf8 -subj \"/CN=Jan Novák/O=Škola Žďár\" -days 30 -keyout {dir}/key.pem -out {dir}/cert.pem");
         Run("openssl", $"pkcs8 -topk8 -nocrypt -in {dir}/key.pem -out {dir}/key-pkcs8.pem");
-        Run("openssl", $"x509 -in {dir}/cert.pem -outform der -out {dir}/cert.der");
+        Run("openssl", $"x509 -in {dir}/cert.pem -outform der -out {dir}/cert.cer");
         Run("openssl", $"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in {dir}/cert.pem -inkey {dir}/key.pem -out {dir}/cert.pfx -passout pass:{Password}");
         return Path.Combine(dir, "cert.pfx");
     }
@@ -74,8 +74,8 @@ internal static class TestSupport
         return output;
     }
 
-    /// <summary>Ověří, že podpis kryje celý soubor kromě /Contents a že CMS sedí na podepsané bajty.</summary>
-    public static CmsSignedData VerifySignature(string pdfPath)
+    /// <summary>Ověří, že podpis kryje celý soubor kromě /Contents a že CMS sedí na podepsané bajty; vrací podepisujícího.</summary>
+    public static SignerInformation VerifySignature(string pdfPath)
     {
         byte[] pdf = File.ReadAllBytes(pdfPath);
         string text = Encoding.GetEncoding("ISO-8859-1").GetString(pdf);
@@ -93,6 +93,6 @@ internal static class TestSupport
         var signer = cms.GetSignerInfos().GetSigners().Single();
         var cert = cms.GetCertificates().EnumerateMatches(signer.SignerID).Single();
         Assert.True(signer.Verify(cert));
-        return cms;
+        return signer;
     }
 }

@@ -5,6 +5,8 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using Net.Pkcs11Interop.Common;
+using Net.Pkcs11Interop.HighLevelAPI;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
@@ -43,9 +45,57 @@ public static class PdfSigner
 
     public static void Sign(SignOptions opts)
     {
-        var cert = new X509Certificate2(opts.PfxPath, opts.PfxPassword);
+        if (opts.Source == CertSource.Pkcs11Token)
+        {
+            SignWithToken(opts);
+            return;
+        }
+
+        var cert = opts.Source == CertSource.WindowsStore
+            ? FindInStore(opts.StoreThumbprint ?? "")
+            : new X509Certificate2(opts.PfxPath, opts.PfxPassword);
         using var rsa = cert.GetRSAPrivateKey();
         Sign(opts, cert, data => rsa.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+
+    /// <summary>Certifikát z úložiště uživatele (My) – stejného, ze kterého vybírá CertificatePickerForm.</summary>
+    private static X509Certificate2 FindInStore(string thumbprint)
+    {
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        var found = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false);
+        if (found.Count == 0)
+            throw new InvalidOperationException($"Certifikát s otiskem {thumbprint} v úložišti certifikátů není.");
+        return found[0];
+    }
+
+    /// <summary>USB token přes jeho PKCS#11 knihovnu: hodnotu podpisu spočítá token, klíč ho neopustí.</summary>
+    private static void SignWithToken(SignOptions opts)
+    {
+        var factories = new Pkcs11InteropFactories();
+        var attrs = factories.ObjectAttributeFactory;
+
+        using var library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, opts.Pkcs11LibraryPath, AppType.MultiThreaded);
+        var slot = library.GetSlotList(SlotsType.WithTokenPresent).FirstOrDefault()
+            ?? throw new InvalidOperationException("Token není připojen.");
+        using var session = slot.OpenSession(SessionType.ReadOnly);
+        session.Login(CKU.CKU_USER, opts.TokenPin);
+
+        // certifikát podle popisku (bez popisku první na tokenu) a privátní klíč se stejným CKA_ID
+        var certSearch = new List<IObjectAttribute> { attrs.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE) };
+        if (!string.IsNullOrEmpty(opts.TokenCertLabel)) certSearch.Add(attrs.Create(CKA.CKA_LABEL, opts.TokenCertLabel));
+        var certObject = session.FindAllObjects(certSearch).FirstOrDefault()
+            ?? throw new InvalidOperationException($"Na tokenu není certifikát s popiskem „{opts.TokenCertLabel}“.");
+        var values = session.GetAttributeValue(certObject, new List<CKA> { CKA.CKA_VALUE, CKA.CKA_ID });
+        var key = session.FindAllObjects(new List<IObjectAttribute>
+            {
+                attrs.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
+                attrs.Create(CKA.CKA_ID, values[1].GetValueAsByteArray())
+            }).FirstOrDefault()
+            ?? throw new InvalidOperationException("Na tokenu není privátní klíč k certifikátu.");
+
+        var mechanism = factories.MechanismFactory.Create(CKM.CKM_SHA256_RSA_PKCS);
+        Sign(opts, new X509Certificate2(values[0].GetValueAsByteArray()), data => session.Sign(mechanism, key, data));
     }
 
     /// <summary>Společná cesta pro všechny zdroje certifikátu: liší se jen tím, kdo spočítá hodnotu podpisu.</summary>

@@ -4,7 +4,11 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.Pkcs;
+using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.X509;
 using PdfSharp.Pdf.IO;
 using Xunit;
@@ -86,6 +90,40 @@ public class PdfSignerTests
     public void Sign_WithWrongTokenPin_Throws()
     {
         var opts = TokenOptions(pin: "9999");
+
+        Assert.ThrowsAny<Exception>(() => PdfSigner.Sign(opts));
+        Assert.False(File.Exists(opts.OutputPdf));
+    }
+
+    [Fact]
+    public void Sign_WithTimestamp_CarriesTsaTokenOverTheSignatureValue()
+    {
+        var opts = PfxOptions(visible: false);
+        var (tsa, url) = TestSupport.StartTsa(_dir);
+        opts.AddTimestamp = true;
+        opts.TsaUrl = url;
+        try
+        {
+            PdfSigner.Sign(opts);
+        }
+        finally
+        {
+            tsa.Kill();
+        }
+
+        var signer = TestSupport.VerifySignature(opts.OutputPdf);
+        var attribute = signer.UnsignedAttributes[PkcsObjectIdentifiers.IdAASignatureTimeStampToken];
+        var token = new TimeStampToken(new CmsSignedData(attribute.AttrValues[0].GetEncoded()));
+        token.Validate(new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(_dir, "tsa.pem"))));
+        Assert.Equal(DigestUtilities.CalculateDigest("SHA-256", signer.GetSignature()), token.TimeStampInfo.GetMessageImprintDigest());
+    }
+
+    [Fact]
+    public void Sign_WithUnreachableTsa_Throws()
+    {
+        var opts = PfxOptions(visible: false);
+        opts.AddTimestamp = true;
+        opts.TsaUrl = $"http://127.0.0.1:{TestSupport.FreePort()}/";
 
         Assert.ThrowsAny<Exception>(() => PdfSigner.Sign(opts));
         Assert.False(File.Exists(opts.OutputPdf));

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using Org.BouncyCastle.Asn1;
@@ -52,6 +54,31 @@ internal static class TestSupport
         Run("openssl", $"x509 -in {dir}/cert.pem -outform der -out {dir}/cert.cer");
         Run("openssl", $"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in {dir}/cert.pem -inkey {dir}/key.pem -out {dir}/cert.pfx -passout pass:{Password}");
         return Path.Combine(dir, "cert.pfx");
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    /// <summary>Spustí zástupný TSA server ze stubs/tsa na volném portu; jeho certifikát bude v dir/tsa.pem.</summary>
+    public static (Process process, string url) StartTsa(string dir)
+    {
+        string root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        int port = FreePort();
+        var psi = new ProcessStartInfo("python3", $"{root}/stubs/tsa/tsa_server.py {port} {dir}")
+        {
+            UseShellExecute = false,
+            RedirectStandardOutput = true
+        };
+        var process = Process.Start(psi)!;
+        process.StandardOutput.ReadLine(); // ohlásí se, až naslouchá
+        return (process, $"http://127.0.0.1:{port}/");
     }
 
     public static string Run(string file, string args, string? stdin = null)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
@@ -12,6 +13,9 @@ using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Tsp;
 using Org.BouncyCastle.Utilities.Collections;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
@@ -118,7 +122,10 @@ public static class PdfSigner
         };
 
         DigitalSignatureHandler.ForDocument(document, new CmsSigner(bcCert, signSha256Rsa, opts), options);
-        document.Save(opts.OutputPdf);
+        // podpis se počítá až při ukládání: soubor se zapíše jen celý podepsaný
+        using var signed = new MemoryStream();
+        document.Save(signed, false);
+        File.WriteAllBytes(opts.OutputPdf, signed.ToArray());
     }
 
     /// <summary>Řádky razítka – stejné pořadí a pravidla jako MainForm.BuildPreviewText.</summary>
@@ -234,7 +241,8 @@ public static class PdfSigner
 
         public string CertificateName => SubjectValue(_cert, X509Name.CN);
 
-        public Task<int> GetSignatureSizeAsync() => Task.FromResult(8192);
+        /// <summary>Místo pro CMS v PDF; časové razítko přidá token TSA i s jejím certifikátem.</summary>
+        public Task<int> GetSignatureSizeAsync() => Task.FromResult(_opts.AddTimestamp ? 16384 : 8192);
 
         public Task<byte[]> GetSignatureAsync(Stream stream)
         {
@@ -246,7 +254,36 @@ public static class PdfSigner
             generator.AddSignerInfoGenerator(new SignerInfoGeneratorBuilder().Build(new RsaSha256Factory(_signSha256Rsa), _cert));
             generator.AddCertificates(CollectionUtilities.CreateStore(new[] { _cert }));
             var cms = generator.Generate(new CmsProcessableByteArray(data.ToArray()), false);
+            if (_opts.AddTimestamp)
+                cms = AddTimestamp(cms, _opts.TsaUrl);
             return Task.FromResult(cms.GetEncoded(Asn1Encodable.Der));
+        }
+
+        /// <summary>RFC 3161: razítko TSA nad hodnotou podpisu jako nepodepsaný atribut signatureTimeStampToken.</summary>
+        private static CmsSignedData AddTimestamp(CmsSignedData cms, string tsaUrl)
+        {
+            var signer = cms.GetSignerInfos().GetSigners().First();
+            var requestGenerator = new TimeStampRequestGenerator();
+            requestGenerator.SetCertReq(true);
+            var request = requestGenerator.Generate(TspAlgorithms.Sha256,
+                DigestUtilities.CalculateDigest("SHA-256", signer.GetSignature()), BigInteger.ValueOf(DateTime.UtcNow.Ticks));
+
+            byte[] answer;
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.ContentType] = "application/timestamp-query";
+                answer = client.UploadData(tsaUrl, request.GetEncoded());
+            }
+            var response = new TimeStampResponse(answer);
+            response.Validate(request);
+            var token = response.TimeStampToken
+                ?? throw new InvalidOperationException("TSA časové razítko nevydala: " + response.GetStatusString());
+
+            var attribute = new Org.BouncyCastle.Asn1.Cms.Attribute(PkcsObjectIdentifiers.IdAASignatureTimeStampToken,
+                new DerSet(Asn1Object.FromByteArray(token.GetEncoded())));
+            var stamped = SignerInformation.ReplaceUnsignedAttributes(signer,
+                new Org.BouncyCastle.Asn1.Cms.AttributeTable(new Asn1EncodableVector(attribute)));
+            return CmsSignedData.ReplaceSigners(cms, new SignerInformationStore(stamped));
         }
     }
 

@@ -43,12 +43,39 @@ public class PdfSignerTests
         };
     }
 
+    private BigInteger TestCertificateSerial() =>
+        new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(_dir, "cert.cer"))).SerialNumber;
+
+    /// <summary>SoftHSM2 token "Test" s klíčem a certifikátem testu pod popiskem "Jan".</summary>
+    private SignOptions TokenOptions(string pin)
+    {
+        const string library = "/usr/lib/softhsm/libsofthsm2.so";
+        var opts = PfxOptions(visible: true);
+        Directory.CreateDirectory(Path.Combine(_dir, "tokens"));
+        File.WriteAllText(Path.Combine(_dir, "softhsm2.conf"), $"directories.tokendir = {_dir}/tokens\n");
+        Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(_dir, "softhsm2.conf"));
+        TestSupport.Run("softhsm2-util", "--init-token --free --label Test --pin 1234 --so-pin 5678");
+        TestSupport.Run("softhsm2-util", $"--import {_dir}/key-pkcs8.pem --token Test --label Jan --id 01 --pin 1234");
+        TestSupport.Run("pkcs11-tool", $"--module {library} --login --pin 1234 --write-object {_dir}/cert.cer --type cert --id 01 --label Jan");
+        opts.Source = CertSource.Pkcs11Token;
+        opts.Pkcs11LibraryPath = library;
+        opts.TokenPin = pin;
+        opts.TokenCertLabel = "Jan";
+        return opts;
+    }
+
     [Fact]
     public void Sign_WithPfx_SignsWholeFileAndPutsStampWhereAsked()
     {
         var opts = PfxOptions(visible: true);
+        opts.ShowDateTime = false;
 
         PdfSigner.Sign(opts);
+
+        // zaškrtnuté řádky; jméno a organizace bez vlastního textu z certifikátu
+        string stamp = TestSupport.Run("pdftotext", $"-f 2 -l 2 {opts.OutputPdf} -");
+        Assert.Equal(new[] { "Elektronicky podepsáno", "Jan Novák", "Škola Žďár", "Plzeň", "RSA/SHA-256" },
+            stamp.Split(new[] { '\n', '\f' }, StringSplitOptions.RemoveEmptyEntries));
 
         TestSupport.VerifySignature(opts.OutputPdf);
         using var doc = PdfReader.Open(opts.OutputPdf, PdfDocumentOpenMode.Import);
@@ -127,27 +154,6 @@ public class PdfSignerTests
 
         Assert.ThrowsAny<Exception>(() => PdfSigner.Sign(opts));
         Assert.False(File.Exists(opts.OutputPdf));
-    }
-
-    private BigInteger TestCertificateSerial() =>
-        new X509CertificateParser().ReadCertificate(File.ReadAllBytes(Path.Combine(_dir, "cert.cer"))).SerialNumber;
-
-    /// <summary>SoftHSM2 token "Test" s klíčem a certifikátem testu pod popiskem "Jan".</summary>
-    private SignOptions TokenOptions(string pin)
-    {
-        const string library = "/usr/lib/softhsm/libsofthsm2.so";
-        var opts = PfxOptions(visible: true);
-        Directory.CreateDirectory(Path.Combine(_dir, "tokens"));
-        File.WriteAllText(Path.Combine(_dir, "softhsm2.conf"), $"directories.tokendir = {_dir}/tokens\n");
-        Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(_dir, "softhsm2.conf"));
-        TestSupport.Run("softhsm2-util", "--init-token --free --label Test --pin 1234 --so-pin 5678");
-        TestSupport.Run("softhsm2-util", $"--import {_dir}/key-pkcs8.pem --token Test --label Jan --id 01 --pin 1234");
-        TestSupport.Run("pkcs11-tool", $"--module {library} --login --pin 1234 --write-object {_dir}/cert.cer --type cert --id 01 --label Jan");
-        opts.Source = CertSource.Pkcs11Token;
-        opts.Pkcs11LibraryPath = library;
-        opts.TokenPin = pin;
-        opts.TokenCertLabel = "Jan";
-        return opts;
     }
 
     [Fact]

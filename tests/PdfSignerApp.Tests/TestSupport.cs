@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Cms;
 using Org.BouncyCastle.Cms;
+using Org.BouncyCastle.Utilities.Encoders;
 using PdfSharp.Pdf;
 using Xunit;
 
@@ -81,19 +82,16 @@ internal static class TestSupport
         return (process, $"http://127.0.0.1:{port}/");
     }
 
-    public static string Run(string file, string args, string? stdin = null)
+    public static string Run(string file, string args)
     {
         var psi = new ProcessStartInfo(file, args)
         {
             UseShellExecute = false,
-            RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             StandardOutputEncoding = Encoding.UTF8
         };
         using var p = Process.Start(psi)!;
-        p.StandardInput.Write(stdin ?? "");
-        p.StandardInput.Close();
         var stderr = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
@@ -112,7 +110,7 @@ internal static class TestSupport
         Assert.Equal(pdf.Length, r[2] + r[3]);
 
         string hex = text.Substring(r[1], r[2] - r[1]).Trim('<', '>'); // CMS a za ním nuly do rezervované délky
-        byte[] der = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+        byte[] der = Hex.Decode(hex);
         byte[] signed = pdf.Take(r[1]).Concat(pdf.Skip(r[2]).Take(r[3])).ToArray();
 
         var contentInfo = ContentInfo.GetInstance(new Asn1InputStream(der).ReadObject());

@@ -55,7 +55,7 @@ public class PdfSignerTests
         File.WriteAllText(Path.Combine(_dir, "softhsm2.conf"), $"directories.tokendir = {_dir}/tokens\n");
         Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(_dir, "softhsm2.conf"));
         TestSupport.Run("softhsm2-util", "--init-token --free --label Test --pin 1234 --so-pin 5678");
-        TestSupport.Run("softhsm2-util", $"--import {_dir}/key-pkcs8.pem --token Test --label Jan --id 01 --pin 1234");
+        TestSupport.Run("softhsm2-util", $"--import {_dir}/key.pem --token Test --label Jan --id 01 --pin 1234");
         TestSupport.Run("pkcs11-tool", $"--module {library} --login --pin 1234 --write-object {_dir}/cert.cer --type cert --id 01 --label Jan");
         opts.Source = CertSource.Pkcs11Token;
         opts.Pkcs11LibraryPath = library;

@@ -47,11 +47,11 @@ internal static class TestSupport
         return path;
     }
 
-    /// <summary>Klíč a certifikát "Jan Novák / Škola Žďár": key.pem, key-pkcs8.pem, cert.pem, cert.cer a 3DES cert.pfx (ten Mono načte).</summary>
+    /// <summary>Certifikát "Jan Novák / Škola Žďár" k pevnému klíči test-key.pem: key.pem (PKCS#8), cert.pem, cert.cer a 3DES cert.pfx (ten Mono načte).</summary>
     public static string MakeCertificate(string dir)
     {
-        Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -utf8 -subj \"/CN=Jan Novák/O=Škola Žďár\" -days 30 -keyout {dir}/key.pem -out {dir}/cert.pem");
-        Run("openssl", $"pkcs8 -topk8 -nocrypt -in {dir}/key.pem -out {dir}/key-pkcs8.pem");
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "test-key.pem"), $"{dir}/key.pem");
+        Run("openssl", $"req -x509 -key {dir}/key.pem -utf8 -subj \"/CN=Jan Novák/O=Škola Žďár\" -days 30 -out {dir}/cert.pem");
         Run("openssl", $"x509 -in {dir}/cert.pem -outform der -out {dir}/cert.cer");
         Run("openssl", $"pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -in {dir}/cert.pem -inkey {dir}/key.pem -out {dir}/cert.pfx -passout pass:{Password}");
         return Path.Combine(dir, "cert.pfx");

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
@@ -21,8 +19,6 @@ public class PdfSignerTests
 
     private SignOptions PfxOptions(bool visible)
     {
-        string image = Path.Combine(_dir, "razitko.png");
-        using (var bmp = new Bitmap(60, 30)) bmp.Save(image, ImageFormat.Png);
         return new SignOptions
         {
             InputPdf = TestSupport.MakePdf(_dir, 2),
@@ -33,7 +29,7 @@ public class PdfSignerTests
             VisibleSignature = visible,
             SignPageNumber = 2,
             SignX = 100, SignY = 200, SignWidth = 220, SignHeight = 90,
-            SignatureImagePath = image,
+            SignatureImagePath = Path.Combine(AppContext.BaseDirectory, "razitko.png"), // 1bitový šedotónový sken, jaký PDFsharp sám nepřečte
             ImageLayout = ImageLayout.Vlevo,
             ShowHeading = true, HeadingText = "Elektronicky podepsáno",
             ShowName = true, ShowOrganization = true, ShowLocation2 = true, ShowDateTime = true, ShowAlgorithm = true,
@@ -76,6 +72,7 @@ public class PdfSignerTests
         string stamp = TestSupport.Run("pdftotext", $"-f 2 -l 2 {opts.OutputPdf} -");
         Assert.Equal(new[] { "Elektronicky podepsáno", "Jan Novák", "Škola Žďár", "Plzeň", "RSA/SHA-256" },
             stamp.Split(new[] { '\n', '\f' }, StringSplitOptions.RemoveEmptyEntries));
+        Assert.Contains(" image ", TestSupport.Run("pdfimages", $"-f 2 -l 2 -list {opts.OutputPdf}"));
 
         TestSupport.VerifySignature(opts.OutputPdf);
         using var doc = PdfReader.Open(opts.OutputPdf, PdfDocumentOpenMode.Import);

@@ -108,7 +108,7 @@ public static class PdfSigner
         var bcCert = new BcCertificate(cert.RawData);
         using var document = PdfReader.Open(opts.InputPdf, PdfDocumentOpenMode.Modify);
         using var image = opts.VisibleSignature && File.Exists(opts.SignatureImagePath)
-            ? XImage.FromFile(opts.SignatureImagePath) : null;
+            ? LoadImage(opts.SignatureImagePath) : null;
 
         var options = new DigitalSignatureOptions
         {
@@ -126,6 +126,16 @@ public static class PdfSigner
         using var signed = new MemoryStream();
         document.Save(signed, false);
         File.WriteAllBytes(opts.OutputPdf, signed.ToArray());
+    }
+
+    /// <summary>Obrázek načtený jako v náhledu (System.Drawing) a předaný PDFsharpu jako 32bitové PNG – sám PDFsharp přečte jen některá PNG a JPEG.</summary>
+    private static XImage LoadImage(string path)
+    {
+        using var source = System.Drawing.Image.FromFile(path);
+        using var bitmap = new System.Drawing.Bitmap(source);
+        var png = new MemoryStream();
+        bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        return XImage.FromStream(png);
     }
 
     /// <summary>Řádky razítka – stejné pořadí a pravidla jako MainForm.BuildPreviewText.</summary>

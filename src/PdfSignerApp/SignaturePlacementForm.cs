@@ -240,7 +240,8 @@ namespace PdfSignerApp
                     _currentPage,
                     options: new RenderOptions(
                         Dpi: 300,
-                        Width: targetWidthPx));
+                        Width: targetWidthPx,
+                        WithAspectRatio: true));
 
                 _pageBitmap?.Dispose();
                 _pageBitmap = SkBitmapToGdiBitmap(bitmap);

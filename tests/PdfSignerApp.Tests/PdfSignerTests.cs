@@ -177,13 +177,13 @@ public class PdfSignerTests
     }
 
     [Fact]
-    public void ComputeFitFontSize_MoreLinesGiveSmallerFontThatStillFillsTheHeight()
+    public void ComputeFitFontSize_GivesTheAutoSizeFontForTheAutoSizeHeightAndScalesWithHeight()
     {
-        float one = PdfSigner.ComputeFitFontSize(90, 1);
-        float six = PdfSigner.ComputeFitFontSize(90, 6);
+        // výška, kterou automatická velikost v SignaturePlacementForm dá řádkům
+        static float AutoHeight(int lines) => lines * 7.5f * 1.3f * 1.08f + 6f;
 
-        Assert.True(six < one);
-        // šest řádků se vejde: i poslední řádek s dotahy (písmo má výšku řádku asi 1,2 velikosti) končí uvnitř
-        Assert.InRange(5 * six * 1.05f + 1.2f * six, 0.75f * 90, 90f);
+        Assert.Equal(7.5f, PdfSigner.ComputeFitFontSize(AutoHeight(1), 1), 3);
+        Assert.Equal(7.5f, PdfSigner.ComputeFitFontSize(AutoHeight(6), 6), 3);
+        Assert.Equal(15f, PdfSigner.ComputeFitFontSize(2 * AutoHeight(6), 6), 3);
     }
 }

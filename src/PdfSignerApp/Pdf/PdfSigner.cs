@@ -43,9 +43,12 @@ public static class PdfSigner
         GlobalFontSettings.FontResolver ??= new StampFontResolver();
     }
 
-    /// <summary>Velikost písma (pt), při které daný počet řádků vyplní výšku.</summary>
+    /// <summary>
+    /// Velikost písma (pt) podle výšky boxu: 7,5 pt pro výšku, kterou řádkům dá automatická velikost
+    /// v SignaturePlacementForm (řádky × 7,5 × 1,3 × 1,08 + 6 pt), pro jinou výšku úměrně víc nebo míň.
+    /// </summary>
     public static float ComputeFitFontSize(float heightPt, int lineCount) =>
-        heightPt / (lineCount * LineHeight);
+        7.5f * heightPt / (lineCount * 7.5f * LineHeight * 1.08f + 6f);
 
     public static void Sign(SignOptions opts)
     {

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -28,5 +30,24 @@ public class MainFormTests
         Assert.Contains(controls.OfType<ComboBox>(), c => (string?)c.SelectedItem == settings.ActiveProfileName);
         Assert.Contains(controls.OfType<TextBox>(), t => t.Text == "Schválení smlouvy");
         Assert.Contains(controls.OfType<NumericUpDown>(), n => n.Value == 123);
+    }
+
+    [Fact]
+    public void DropOnePdf_ProposesOutputBesideIt_AlsoForTheNextPdf()
+    {
+        string dir = TestSupport.NewTempDir();
+        string first = Path.Combine(dir, "prvni.pdf"), second = Path.Combine(dir, "druhy.pdf");
+        File.Move(TestSupport.MakePdf(dir, 1), first);
+        File.Move(TestSupport.MakePdf(dir, 1), second);
+        using var form = new MainForm();
+        var output = (TextBox)typeof(MainForm).GetField("txtOutputPdf", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form);
+
+        void Drop(string path) => typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(form, new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+
+        Drop(first);
+        Assert.Equal(Path.Combine(dir, "prvni_podepsano.pdf"), output.Text);
+        Drop(second);
+        Assert.Equal(Path.Combine(dir, "druhy_podepsano.pdf"), output.Text);
     }
 }

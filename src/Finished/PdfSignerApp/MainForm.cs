@@ -92,6 +92,7 @@ namespace PdfSignerApp
         }
 
         private readonly List<BatchItem> _batchFiles = new();
+        private string? _proposedOutputPdf; // výstup navržený k předchozímu vstupu – při změně vstupu se navrhne znovu
 
         // Stav – profily podpisu a uložené nastavení
         private AppSettings _settings = new();
@@ -493,11 +494,11 @@ namespace PdfSignerApp
             lblDropZoneFile.Text = Path.GetFileName(path);
             dropZone.BackColor = System.Drawing.Color.FromArgb(232, 245, 232);
 
-            if (string.IsNullOrEmpty(txtOutputPdf.Text))
+            if (string.IsNullOrEmpty(txtOutputPdf.Text) || txtOutputPdf.Text == _proposedOutputPdf)
             {
                 string dir = Path.GetDirectoryName(path)!;
                 string name = Path.GetFileNameWithoutExtension(path);
-                txtOutputPdf.Text = Path.Combine(dir, name + "_podepsano.pdf");
+                txtOutputPdf.Text = _proposedOutputPdf = Path.Combine(dir, name + "_podepsano.pdf");
             }
 
             if (chkAskPositionOnLoad.Checked)

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace PdfSignerApp;
 
 public enum ImageLayout { Vlevo, Vpravo, Nahore, Dole, JenObrazek, JenText }

@@ -249,7 +249,7 @@ public class CertificatePickerForm : Form
         sb.AppendLine($"Algoritmus:       {cert.SignatureAlgorithm.FriendlyName}");
         try
         {
-            using var rsa = System.Security.Cryptography.X509Certificates.RSACertificateExtensions.GetRSAPublicKey(cert);
+            using var rsa = cert.GetRSAPublicKey();
             if (rsa != null) sb.AppendLine($"Délka klíče:      {rsa.KeySize} bitů (RSA)");
         }
         catch { }

@@ -469,10 +469,9 @@ namespace PdfSignerApp
                 lblDropZoneFile.Text = Path.GetFileName(path);
                 dropZone.BackColor = System.Drawing.Color.FromArgb(255, 248, 220);
                 Application.DoEvents();
-                string? converted = null;
                 try
                 {
-                    converted = WordConverter.ConvertToPdf(path);
+                    path = WordConverter.ConvertToPdf(path);
                 }
                 catch (Exception ex)
                 {
@@ -481,7 +480,6 @@ namespace PdfSignerApp
                     MessageBox.Show($"Nepodařilo se převést Word dokument na PDF:\n\n{ex.Message}", "Chyba konverze", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
-                path = converted;
             }
 
             txtInputPdf.Text = path;
@@ -691,8 +689,8 @@ namespace PdfSignerApp
 
             if (dlg.ShowDialog(this) == DialogResult.OK)
             {
-                return (true, dlg.ResultPageNumber, (float)dlg.ResultX, (float)dlg.ResultY,
-                        (float)dlg.ResultWidth, (float)dlg.ResultHeight);
+                return (true, dlg.ResultPageNumber, dlg.ResultX, dlg.ResultY,
+                        dlg.ResultWidth, dlg.ResultHeight);
             }
             return (false, 0, 0f, 0f, 0f, 0f);
         }
@@ -715,8 +713,7 @@ namespace PdfSignerApp
             var worker = new System.ComponentModel.BackgroundWorker();
             worker.DoWork += (_, args) =>
             {
-                var o = (SignOptions)args.Argument!;
-                PdfSigner.Sign(o);
+                PdfSigner.Sign((SignOptions)args.Argument!);
             };
             worker.RunWorkerCompleted += (_, args) =>
             {

@@ -219,9 +219,9 @@ namespace PdfSignerApp
                 var pdfBytes = File.ReadAllBytes(_pdfPath);
 
                 // Získat rozměry stránky
-                using (var pdfStream0 = new MemoryStream(pdfBytes))
+                using (var sizesStream = new MemoryStream(pdfBytes))
                 {
-                    var sizes = Conversion.GetPageSizes(pdfStream0);
+                    var sizes = Conversion.GetPageSizes(sizesStream);
                     _pageCount = sizes.Count;
                     if (_currentPage >= _pageCount) _currentPage = _pageCount - 1;
                     if (_currentPage < 0) _currentPage = 0;

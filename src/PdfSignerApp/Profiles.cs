@@ -23,7 +23,7 @@ public class SignatureProfile
     public float SignWidth { get; set; } = 200;
     public float SignHeight { get; set; } = 130;
     public string SignatureImagePath { get; set; } = "";
-    /// <summary>Vlevo | Vpravo | BezPozadi | Cele</summary>
+    /// <summary>Vlevo | Vpravo | Nahore | Dole | JenObrazek</summary>
     public string ImageLayout { get; set; } = "Vlevo";
     /// <summary>Nadpis nad textem — ručně zapsaný text (výchozí "Elektronicky podepsáno").</summary>
     public bool ShowHeading { get; set; } = true;
@@ -54,7 +54,7 @@ public class AppSettings
     private static string LegacySettingsPath => Path.Combine(AppContext.BaseDirectory, "settings.json");
 
     // --- založený certifikát ---
-    public string CertSource { get; set; } = "WindowsStore"; // "WindowsStore" | "Pfx" | "Pkcs11"
+    public string CertSource { get; set; } = "WindowsStore"; // "WindowsStore" | "Pfx" | "Pkcs11Token"
     public string PfxPath { get; set; } = "";
     public string StoreThumbprint { get; set; } = "";
 

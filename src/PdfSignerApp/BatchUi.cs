@@ -181,7 +181,7 @@ public class CertificatePickerForm : Form
         };
 
         var btnPanel = new Panel { Dock = DockStyle.Bottom, Height = 45 };
-        var btnOk = new Button { Text = "Vybrat", DialogResult = DialogResult.OK, Width = 90, Height = 30, Left = 570, Top = 7 };
+        var btnOk = new Button { Text = "Vybrat", Width = 90, Height = 30, Left = 570, Top = 7 };
         var btnCancel = new Button { Text = "Zrušit", DialogResult = DialogResult.Cancel, Width = 80, Height = 30, Left = 665, Top = 7 };
         btnOk.Click += BtnOk_Click;
 

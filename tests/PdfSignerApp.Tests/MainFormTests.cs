@@ -50,4 +50,20 @@ public class MainFormTests
         Drop(second);
         Assert.Equal(Path.Combine(dir, "druhy_podepsano.pdf"), output.Text);
     }
+
+    [Fact]
+    public void CertificatePicker_WithNothingSelected_WarnsAndStaysOpen()
+    {
+        using var picker = new CertificatePickerForm();
+        picker.Show();
+        ((ListView)typeof(CertificatePickerForm).GetField("listView", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(picker)).SelectedIndices.Clear();
+        // varování (MessageBox) zavře časovač
+        using var timer = new Timer { Interval = 300, Enabled = true };
+        timer.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(f => f != picker).ToList().ForEach(f => f.Close());
+
+        ((Button)picker.AcceptButton).PerformClick();
+
+        Assert.Equal(DialogResult.None, picker.DialogResult);
+        Assert.Null(picker.SelectedCertificate);
+    }
 }

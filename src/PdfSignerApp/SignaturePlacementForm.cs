@@ -247,6 +247,7 @@ namespace PdfSignerApp
                 _pageBitmap = SkBitmapToGdiBitmap(bitmap);
 
                 // Spočítat škálování: bitmap px → PDF body
+                float oldScaleX = _scaleX, oldScaleY = _scaleY;
                 _scaleX = (float)(_pdfPageWidthPt / _pageBitmap.Width);
                 _scaleY = (float)(_pdfPageHeightPt / _pageBitmap.Height);
 
@@ -265,6 +266,12 @@ namespace PdfSignerApp
                 }
                 else
                 {
+                    // Výběr zůstane na stejném místě stránky (v PDF bodech) i při jiné lupě
+                    _selection = new Rectangle(
+                        (int)Math.Round(_selection.X * oldScaleX / _scaleX),
+                        (int)Math.Round(_selection.Y * oldScaleY / _scaleY),
+                        (int)Math.Round(_selection.Width * oldScaleX / _scaleX),
+                        (int)Math.Round(_selection.Height * oldScaleY / _scaleY));
                     ClampSelectionToBitmap();
                 }
 

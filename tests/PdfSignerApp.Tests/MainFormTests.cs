@@ -52,6 +52,24 @@ public class MainFormTests
     }
 
     [Fact]
+    public void Placement_KeepsThePickedPlaceOnThePageWhenZoomChanges()
+    {
+        using var dlg = new SignaturePlacementForm(TestSupport.MakePdf(TestSupport.NewTempDir(), 1), 1, 100, 500, 150, 60);
+        dlg.Show();
+        var zoom = (TrackBar)typeof(SignaturePlacementForm).GetField("zoomTrackBar", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(dlg);
+
+        zoom.Value = 200;
+        ((Button)dlg.AcceptButton).PerformClick();
+
+        Assert.Equal(DialogResult.OK, dlg.DialogResult);
+        // smí ujet o pixel náhledu při 100 % (0,75 pt) v poloze i ve velikosti
+        Assert.Equal(100f, dlg.ResultX, 1.5f);
+        Assert.Equal(500f, dlg.ResultY, 1.5f);
+        Assert.Equal(150f, dlg.ResultWidth, 1.5f);
+        Assert.Equal(60f, dlg.ResultHeight, 1.5f);
+    }
+
+    [Fact]
     public void CertificatePicker_WithNothingSelected_WarnsAndStaysOpen()
     {
         using var picker = new CertificatePickerForm();

@@ -58,7 +58,7 @@ public static class PdfSigner
             return;
         }
 
-        var cert = opts.Source == CertSource.WindowsStore
+        using var cert = opts.Source == CertSource.WindowsStore
             ? FindInStore(opts.StoreThumbprint ?? "")
             : new X509Certificate2(opts.PfxPath, opts.PfxPassword);
         using var rsa = cert.GetRSAPrivateKey();
